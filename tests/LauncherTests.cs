@@ -8,13 +8,14 @@ using Xunit;
 public class LauncherTests {
   static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
   static readonly string Root = Path.GetFullPath(Path.Combine(Bin, "../../../.."));
+  static readonly string Exe = Path.Combine(Bin, "CSLens.exe");
 
   [Fact]
   public void LaterStartSignalsTheRunningCopyUnlessAutostart() {
     bool createdNew;
     using (new Mutex(true, @"Local\CSLens.Desktop", out createdNew))
     using (var showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\CSLens.ShowWindow")) {
-      var main = Assembly.LoadFrom(Path.Combine(Bin, "CSLens.exe")).GetType("Launcher").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+      var main = Assembly.LoadFrom(Exe).GetType("Launcher").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
       main.Invoke(null, new object[] { new string[0] });
       Assert.True(showSignal.WaitOne(0));
       main.Invoke(null, new object[] { new[] { "--autostart" } });
@@ -23,7 +24,7 @@ public class LauncherTests {
   }
 
   static string Start(string data, string args) {
-    var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "CSLens.exe") + "\" " + args);
+    var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args);
     psi.UseShellExecute = false;
     psi.RedirectStandardOutput = true;
     psi.WorkingDirectory = Path.Combine(Root, "stubs");
@@ -43,7 +44,7 @@ public class LauncherTests {
     File.WriteAllText(Path.Combine(Bin, "pairing-code.txt"), "111111");
     File.WriteAllText(Path.Combine(Bin, "windows", "pairing-code.txt"), "222222");
 
-    Assert.Contains("-File\n" + ps + "\nCSLENS_DESKTOP_EXE=" + Path.Combine(Bin, "CSLens.exe") + "\nCSLENS_DESKTOP_AUTOSTART=0", Start(data, ""));
+    Assert.Contains("-File\n" + ps + "\nCSLENS_DESKTOP_EXE=" + Exe + "\nCSLENS_DESKTOP_AUTOSTART=0", Start(data, ""));
     Assert.Equal("111111", File.ReadAllText(code));
     Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "src/app.ico")), File.ReadAllBytes(Path.Combine(app, "CSLens.ico")));
     Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "src/cslens.png")), File.ReadAllBytes(Path.Combine(app, "CSLens.png")));
